@@ -140,6 +140,8 @@ namespace Visualize
         }
         public void init()
         {
+            // The form outlives a Confirm, so the next command replaces its controls, not adds more.
+            Controls.Clear();
             InitializeComponent();
             this.Visible = true;
             _isObjectType = false;

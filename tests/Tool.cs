@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -25,11 +26,22 @@ namespace Visualize.Tests
         public StandInDTE Dte;
         public VisualizeForm Form;
 
+        private string _session;
+
         public Tool(string session = "session.txt", bool listening = true)
         {
             if (listening) _listener.Start();
-            Dte = Host.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, session));
-            Form = VisualizeForm.VFormInstance;
+            _session = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, session);
+            Command();
+        }
+
+        /// <summary>
+        /// The host runs the add-in's command, which opens the dialog.
+        /// </summary>
+        public VisualizeForm Command()
+        {
+            Dte = Host.Start(_session);
+            return Form = VisualizeForm.VFormInstance;
         }
 
         public void Listen()
@@ -38,12 +50,17 @@ namespace Visualize.Tests
         }
 
         /// <summary>
-        /// Types the name in the dialog and clicks Confirm.
+        /// Types the name in the dialog and clicks Confirm; returns the caption of the message box
+        /// that it showed, or null.
         /// </summary>
-        public void Confirm(string name)
+        public string Confirm(string name)
         {
+            bool clicked = false;
+            Task<string> box = CloseMessageBox(() => clicked);
             Form.Controls.Find("txtbox_inuptVarName", true)[0].Text = name;
-            ((Button)Form.Controls.Find("btn_confirm", true)[0]).PerformClick();
+            Click("btn_confirm");
+            clicked = true;
+            return box.Result;
         }
 
         /// <summary>
@@ -51,9 +68,14 @@ namespace Visualize.Tests
         /// </summary>
         public string Visualize(string name)
         {
-            Confirm(name);
+            Assert.Null(Confirm(name));
             Accept();
             return Read();
+        }
+
+        public void Click(string button)
+        {
+            ((Button)Form.Controls.Find(button, true)[0]).PerformClick();
         }
 
         public void Accept()
@@ -105,20 +127,34 @@ namespace Visualize.Tests
         }
 
         /// <summary>
-        /// Closes the message box with this caption from another thread once it shows.
+        /// Closes the first message box that shows, from another thread as its user would, until
+        /// stop holds or five seconds pass; gives its caption, or null.
         /// </summary>
-        public static Task<bool> CloseMessageBox(string caption)
+        public static Task<string> CloseMessageBox(Func<bool> stop = null)
         {
-            return Task.Run(() => SpinWait.SpinUntil(() =>
+            Stopwatch watch = Stopwatch.StartNew();
+            return Task.Run(() =>
             {
-                Form box = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.Text == caption && !(f is VisualizeForm));
-                if (box != null) box.Invoke(new Action(box.Close));
-                return box != null;
-            }, 5000));
+                while (!(stop ?? (() => watch.ElapsedMilliseconds > 5000))())
+                {
+                    Form box = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => !(f is VisualizeForm));
+                    if (box != null)
+                    {
+                        string caption = box.Text;
+                        box.Invoke(new Action(box.Close));
+                        return caption;
+                    }
+                    Thread.Sleep(20);
+                }
+                return null;
+            });
         }
 
         public void Dispose()
         {
+            // A message box that a failing test left open would hold the server loop for good.
+            int looks = 0;
+            CloseMessageBox(() => looks++ > 0).Wait();
             if (_conn != null) Drop();
             _listener.Stop();
             // A loop ended by <OVER> or a version mismatch keeps its link: close it as a drop would.
