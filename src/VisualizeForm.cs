@@ -21,9 +21,10 @@ namespace Visualize
         private static VisualizeForm vFormInstance = null;
 
         /// <summary>
-        /// Store the DTE2 Object. so that we can query the variable value, type etc.
+        /// Store the DTE2 Object. so that we can query the variable value, type etc. It is shared,
+        /// so the form built after a Cancel still serves the tool's requests.
         /// </summary>
-        private EnvDTE80.DTE2 _theDTE = null;
+        private static EnvDTE80.DTE2 _theDTE = null;
 
         private bool _isObjectType;     //Is current selected variable a user-defined object type
 
@@ -232,6 +233,9 @@ namespace Visualize
                     info = AnalyzeVarName(varName);
                 }
 
+                // A name that was not found leaves the type unset, and the lookup fails.
+                if (info.VarType == null) return false;
+
                 // The server receives the full typed expression, such as "arr[3].item", not the
                 // base name kept in _curVarName.
                 SetVarName(varName);
@@ -292,12 +296,13 @@ namespace Visualize
             // Walks down one member level per step, stopping one before the end so the last name
             // can be read as a value. For "blocks.item._value": vars starts as the members of
             // blocks, i=0 moves to the members of item, and i=1 reads _value from them. For a
-            // two-part name "a.b", i=0 reads b directly.
-            for (int i = 0; i < memNames.Length; i++) {
+            // two-part name "a.b", i=0 reads b directly. A missing name ends the walk.
+            for (int i = 0; vars != null && i < memNames.Length; i++) {
                 if (i == memNames.Length - 2)
                 {
                     string lastMemName = memNames[i + 1];
                     Expression lastMem = GetSpecificMem(lastMemName, vars);
+                    if (lastMem == null) break;
                     info.VarType = lastMem.Type;
                     info.VarValue = lastMem.Value;
                     break;
@@ -510,6 +515,7 @@ namespace Visualize
             // The first DataMembers level holds rows and the second holds the elements within a
             // row.
             Expressions expressions = GetDataMembers(extractedName, _theDTE.Debugger.CurrentStackFrame.Locals);
+            if (expressions == null) return info;
 
             foreach (Expression e in expressions)
             {
@@ -547,6 +553,7 @@ namespace Visualize
             int num2d = Convert.ToInt32(str.Substring(0, end1));
 
             Expressions expressions = GetDataMembers(extractedName, _theDTE.Debugger.CurrentStackFrame.Locals);
+            if (expressions == null) return info;
 
             foreach (Expression e in expressions)
             {
@@ -842,6 +849,8 @@ namespace Visualize
             // Clearing the static reference makes the next VFormInstance access build a new form,
             // which needs init() again.
             vFormInstance = null;
+            // The old form is released, not left hidden.
+            Close();
         }
 
         private void VisualizeForm_Load(object sender, EventArgs e)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -32,8 +33,12 @@ namespace Visualize.Tests
                 VisualizeForm first = tool.Form;
                 Assert.True(first.Visible);
                 Assert.Same(tool.Dte, first.GetDTE2());
+                tool.Visualize("head");
+                tool.Command();
                 tool.Click("btn_cancel");
                 Assert.False(first.Visible);
+                // The tool is still served after the dialog is gone.
+                Assert.Equal("<VARNAME> count <VALUE> 3 <ENDLINE>", tool.Ask("show count"));
                 VisualizeForm second = tool.Command();
                 Assert.NotSame(first, second);
                 second.Close();
@@ -50,6 +55,11 @@ namespace Visualize.Tests
                 Assert.Equal("", tool.Confirm("head"));
                 tool.Listen();
                 Assert.Equal("ERROR", tool.Confirm("nosuch"));
+                // "Something Wrong!" for a missing member or array, nothing for a missing element.
+                Assert.Equal("", tool.Confirm("head.nosuch"));
+                Assert.Equal("", tool.Confirm("nosuch[1][0]"));
+                Assert.Null(tool.Confirm("nosuch[1]"));
+                Assert.True(tool.Form.Visible);
                 tool.Accept();
                 Assert.Equal("", tool.Read());
                 Assert.Equal("visualize head <ENDLINE>", tool.Visualize("head"));
@@ -172,6 +182,8 @@ namespace Visualize.Tests
         [Fact]
         public void VersionCheckAcceptsItsOwnAndStopsOnAnother()
         {
+            // A host whose culture writes one as "1,0" still reads the tool's "1.0".
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
             using (Tool tool = new Tool())
             {
                 tool.Visualize("count");
@@ -182,6 +194,7 @@ namespace Visualize.Tests
                 Assert.Equal("", box.Result);
                 Assert.Equal("", tool.Ask("show count"));
             }
+            CultureInfo.DefaultThreadCurrentCulture = null;
         }
 
         [Fact]
@@ -192,6 +205,8 @@ namespace Visualize.Tests
                 tool.Visualize("count");
                 Assert.Equal("", tool.Ask("<OVER>"));
                 Assert.Equal("", tool.Ask("show count"));
+                // The add-in has closed its side, so the next Confirm connects again.
+                Assert.True(tool.Drop());
             }
         }
 

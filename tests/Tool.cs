@@ -157,7 +157,7 @@ namespace Visualize.Tests
             CloseMessageBox(() => looks++ > 0).Wait();
             if (_conn != null) Drop();
             _listener.Stop();
-            // A loop ended by <OVER> or a version mismatch keeps its link: close it as a drop would.
+            // A link that the tool never accepted is closed as a drop would.
             VAddinClient.ClientInstance.CloseConnection();
             VAddinClient.DivaIsConnected = false;
             VisualizeForm.VFormInstance.Reset();

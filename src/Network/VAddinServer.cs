@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net.Sockets;
 using System.Net;
 using System.IO;
@@ -111,14 +112,14 @@ namespace Visualize.Network
                     try
                     {
                         // ReadLine returns null at end of stream, so StartsWith throws and the
-                        // outer catch closes both sides of the link.
+                        // outer catch ends the loop.
                         receivedMsg = _reader.ReadLine();
 
                         if (receivedMsg.StartsWith("<ver>"))
                         {
                             // The version text follows the five-character "<ver>" prefix, e.g.
-                            // "<ver>1.0" parses to 1.0; the parse uses the current culture.
-                            double xDivaCmdVersion = Convert.ToDouble(receivedMsg.Substring(5));
+                            // "<ver>1.0" parses to 1.0 whatever the host's culture.
+                            double xDivaCmdVersion = Convert.ToDouble(receivedMsg.Substring(5), CultureInfo.InvariantCulture);
                             if (xDivaCmdVersion == cmdVersion)
                             {
                                 // A matching version is accepted silently and no reply is sent, so
@@ -133,8 +134,8 @@ namespace Visualize.Network
                             {
                                 MessageBox.Show("xDiva is out of date,please update your xDiva");
                             }
-                            // On any mismatch the tool is told once, and the loop then stops
-                            // serving this connection.
+                            // On any mismatch the tool is told once, and the loop then ends and
+                            // closes this connection.
                             _writer.Write("software is out of date");
                             _writer.Flush();
 
@@ -154,17 +155,16 @@ namespace Visualize.Network
                     }
                     catch
                     {
-                        // Close Connection
-                        this.CloseConnection();
-                        // The client side is closed as well, so the pair is never left half-open.
-                        VAddinClient.ClientInstance.CloseConnection();
-
-                        VAddinClient.DivaIsConnected = false;
-
                         break;
                     }
                 }
             }
+            // Close Connection
+            this.CloseConnection();
+            // The client side is closed as well, so the pair is never left half-open.
+            VAddinClient.ClientInstance.CloseConnection();
+
+            VAddinClient.DivaIsConnected = false;
         }
 
         /// <summary>
