@@ -205,7 +205,7 @@ namespace Visualize.Tests
                 tool.Visualize("count");
                 Assert.Equal("", tool.Ask("<OVER>"));
                 Assert.Equal("", tool.Ask("show count"));
-                // The add-in has closed its side, so the next Confirm connects again.
+                // The add-in has closed its side of the link too.
                 Assert.True(tool.Drop());
             }
         }
