@@ -422,14 +422,14 @@ namespace Visualize
         private DebugInfo OneDimArrayHandler(string varName)
         {
             DebugInfo info = new DebugInfo();
-            string extrctedName = varName.Substring(0, varName.IndexOf("["));
+            string extractedName = varName.Substring(0, varName.IndexOf("["));
             int index1d = GetNumFromBrackets(varName);
 
             // If the array or the element is not found, info is returned with its fields never
             // assigned.
             foreach (Expression e in _theDTE.Debugger.CurrentStackFrame.Locals)
             {
-                if (e.Name == extrctedName)
+                if (e.Name == extractedName)
                 {
                     foreach (Expression dataMember in e.DataMembers)
                     {
@@ -542,7 +542,7 @@ namespace Visualize
         {
             DebugInfo info = new DebugInfo();
             string extractedName = str.Substring(0, str.IndexOf("["));
-            string result = str.Substring(str.IndexOf(".") + 1);
+            string memName = str.Substring(str.IndexOf(".") + 1);
             int start1 = str.IndexOf("[");
             int end1 = str.IndexOf("][");
             int num1d = Convert.ToInt32(str.Substring(start1 + 1, end1 - start1 - 1));
@@ -567,7 +567,7 @@ namespace Visualize
                         {
                             foreach (Expression mem in item.DataMembers)
                             {
-                                if (mem.Name == result)
+                                if (mem.Name == memName)
                                 {
                                     info.VarType = mem.Type;
                                     info.VarValue = mem.Value;
@@ -703,12 +703,12 @@ namespace Visualize
                 {
                     if (expr.Name.Contains("0x0"))
                     {
-                        foreach (Expression var in expr.DataMembers)
+                        foreach (Expression item in expr.DataMembers)
                         {
-                            if (var.Name.Contains("0x0"))
+                            if (item.Name.Contains("0x0"))
                             {
-                                returnMsgForStruct = returnMsgForStruct + var.DataMembers.Count + " ";
-                                returnMsgForStruct = composeMsgForStruct(returnMsgForStruct, var.DataMembers);
+                                returnMsgForStruct = returnMsgForStruct + item.DataMembers.Count + " ";
+                                returnMsgForStruct = composeMsgForStruct(returnMsgForStruct, item.DataMembers);
                                 break;
                             }
                         }
@@ -869,9 +869,9 @@ namespace Visualize
         {
             // Reports whether dereferencing the expression yields a valid value, as "1" or "0".
             refs = "*" + refs;
-            Expression exprss = _theDTE.Debugger.GetExpression(refs, true, -1);
+            Expression expr = _theDTE.Debugger.GetExpression(refs, true, -1);
 
-            if (exprss.IsValidValue)
+            if (expr.IsValidValue)
             {
                 return "1";
             }

@@ -56,14 +56,14 @@ namespace Visualize.Network
         /// <summary>
         /// Sets up the streams for the given client connection
         /// </summary>
-        public void StartServer(TcpClient server)
+        public void StartServer(TcpClient client)
         {
             // A null connection leaves the previous streams, if any, in place.
-            if (server == null) return;
+            if (client == null) return;
 
             try
             {
-                _client = server;
+                _client = client;
 
                 _stream = _client.GetStream();
                 _reader = new StreamReader(_stream);
