@@ -370,12 +370,10 @@ namespace Visualize
                 return;
             }
             if (type.Contains('*') && type.Contains('[') && type.Contains(']')) {
-                string tmp = "";
                 // Tokens 0 and 2 are used, so "int * [3]" becomes "(int*)[3]*". This needs at
                 // least three tokens.
                 List<string> temp = type.Split(' ').ToList();
-                tmp += "("+temp[0] + "*)" + temp[2] + "*";
-                VAddinServer.ServerInstance.TheDebugInfo.VarType = tmp;
+                VAddinServer.ServerInstance.TheDebugInfo.VarType = "(" + temp[0] + "*)" + temp[2] + "*";
                 return;
             }
             if (type.Contains(' '))
@@ -675,10 +673,9 @@ namespace Visualize
         {
             //Whether its a member of 2d-array of struct
             int numOfLeftBracket = 0;
-            char tempLeftBracket = '[';
             for (int i = 0; i < typeStr.Length; i++)
             {
-                if (typeStr[i].Equals(tempLeftBracket))
+                if (typeStr[i].Equals('['))
                     numOfLeftBracket++;
             }
 
@@ -808,8 +805,7 @@ namespace Visualize
             if (!VAddinClient.ClientInstance.CisConnect)
             {
                 VAddinClient.ClientInstance.Reset();
-                string showMsg = "Can't Connect to xDIVA. xDIVA Started?";
-                MessageBox.Show(showMsg);
+                MessageBox.Show("Can't Connect to xDIVA. xDIVA Started?");
                 return;
             }
             if (isQueried)
@@ -837,8 +833,7 @@ namespace Visualize
             }
             else
             {
-                string lockedMsg = "The socket is locked, \nplease try again later...";
-                MessageBox.Show(lockedMsg);
+                MessageBox.Show("The socket is locked, \nplease try again later...");
             }
 
         }

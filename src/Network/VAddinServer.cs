@@ -187,8 +187,7 @@ namespace Visualize.Network
 
                 if (_theDebugInfo.VarType == "")
                 {
-                    string errorMessage = "ERROR!! Can't Find " + _theDebugInfo.VarName + "'s Type";
-                    MessageBox.Show(errorMessage);
+                    MessageBox.Show("ERROR!! Can't Find " + _theDebugInfo.VarName + "'s Type");
                     // No reply is written here, so the tool gets nothing for an unknown type.
                     return;
                 }
