@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 using EnvDTE;
 using EnvDTE80;
+using Visualize.CommandCenter;
 using Visualize.DebuggingInfo;
 using Visualize.Network;
 
@@ -356,7 +357,7 @@ namespace Visualize
         {
             // Rules apply in this order and the first match wins. Any C# type with a dot gets "*"
             // appended, e.g. "System.String" becomes "System.String*".
-            if (_theDTE.Debugger.CurrentStackFrame.Language == "C#" && type.Contains("."))
+            if (_theDTE.Debugger.CurrentStackFrame.Language == LanguageType.C_SHARP && type.Contains("."))
             {
                 VAddinServer.ServerInstance.TheDebugInfo.VarType = type + "*";
                 return;
@@ -720,9 +721,9 @@ namespace Visualize
         {
             foreach (Expression e in vars)
             {
-                returnString += "<VARNAME> ";
+                returnString += XdivaTag.VARNAME + " ";
                 returnString = returnString + e.Name + " ";
-                returnString += "<VARTYPE> ";
+                returnString += XdivaTag.VARTYPE + " ";
                 returnString = returnString + ModifyType(e.Type) + " ";
             }
             return returnString;
@@ -734,7 +735,7 @@ namespace Visualize
         /// </summary>
         private string ModifyType(string type)
         {
-            if (_theDTE.Debugger.CurrentStackFrame.Language == "C#" && type.Contains("."))
+            if (_theDTE.Debugger.CurrentStackFrame.Language == LanguageType.C_SHARP && type.Contains("."))
             {
                 return (type + "*");
             }
