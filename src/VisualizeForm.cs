@@ -127,7 +127,7 @@ namespace Visualize
             this.Controls.Add(this.lbl_visualize);
             this.Name = "VisualizeForm";
             this.Text = "Input:";
-            this.FormClosing += new FormClosingEventHandler(this._FormClosing);
+            this.FormClosing += new FormClosingEventHandler(this.VisualizeForm_FormClosing);
             this.Load += new EventHandler(this.VisualizeForm_Load);
             this.ResumeLayout(false);
             this.PerformLayout();
@@ -854,7 +854,7 @@ namespace Visualize
 
         }
 
-        private void _FormClosing(object sender, FormClosingEventArgs e)
+        private void VisualizeForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             this.Visible = false;
             // Same effect as Cancel: the next access builds a fresh instance.
